@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -15,6 +16,8 @@ public sealed class MainWindow : Window
     private readonly ScrollViewer page = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     private readonly TextBox query = new() { Width = 260, FontSize = 14, Margin = new Thickness(16, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4), Foreground = Brushes.White, CaretBrush = Brushes.White, Background = Brushes.Black };
     private readonly TextBlock status = Ui.Text("", 14, Ui.Muted);
+    private readonly Button account;
+    private JsonElement snapshot;
     private StackPanel continuing = new();
     private CancellationTokenSource view = new();
 
@@ -33,11 +36,13 @@ public sealed class MainWindow : Window
         bar.Children.Add(Ui.AsyncButton("TV shows", () => Library("tv", null, 0, Sort.Popularity, 1)));
         bar.Children.Add(query);
         bar.Children.Add(Ui.AsyncButton("Search", Search));
+        bar.Children.Add(account = Ui.AsyncButton("Account", AccountMenu));
         root.Children.Add(new Border { Background = Ui.Strip, Padding = new Thickness(20, 10, 20, 2), Child = bar });
         Grid.SetRow(page, 1); root.Children.Add(page);
         status.Margin = new Thickness(20, 8, 20, 10); Grid.SetRow(status, 2); root.Children.Add(status);
         Content = root;
         Loaded += async (_, _) => await Home();
+        Loaded += async (_, _) => await Account("read");
         Closed += (_, _) => { view.Cancel(); connections.Dispose(); };
     }
 
@@ -145,5 +150,33 @@ public sealed class MainWindow : Window
         await player.Completion;
         Continuing();
         if (player.NextTitle is { } next) await Play(next);
+    }
+
+    private async Task Account(string action, object? args = null) {
+        try {
+            snapshot = await connections.Account(action, args);
+            var profile = snapshot.Get("profiles").Array().FirstOrDefault(p => p.Text("id") == snapshot.Text("profile")).Text("name");
+            account.Content = snapshot.Get("signedIn").ValueKind == JsonValueKind.True ? snapshot.Text("email") + (profile.Length > 0 ? " · " + profile : "") : "Sign in";
+        }
+        catch (Exception x) { status.Text = x is InvalidOperationException ? x.Message : "The account service could not be reached. Please retry."; }
+    }
+
+    private async Task AccountMenu() {
+        if (snapshot.Get("signedIn").ValueKind != JsonValueKind.True) { if (Ui.Choose(this, "Account", ["Sign in"]) == 0) await SignIn(); return; }
+        var profiles = snapshot.Get("profiles").Array().ToArray();
+        switch (Ui.Choose(this, snapshot.Text("email"), ["Switch profile", "Sign out"])) {
+            case 0: var index = Ui.Choose(this, "Switch profile", profiles.Select(p => p.Text("name"))); if (index >= 0) await Account("profile", new { profile = profiles[index].Get("id") }); break;
+            case 1: await Account("logout"); break;
+        }
+    }
+
+    private async Task SignIn() {
+        var panel = Ui.Column(); var message = Ui.Text("", 13, Ui.Gold); var submitted = false;
+        var email = new TextBox { FontSize = 14, Margin = new Thickness(0, 0, 0, 12) }; var password = new PasswordBox { FontSize = 14, Margin = new Thickness(0, 0, 0, 12) };
+        panel.Children.Add(Ui.Text("Email", 14, null)); panel.Children.Add(email); panel.Children.Add(Ui.Text("Password", 14, null)); panel.Children.Add(password); panel.Children.Add(message);
+        var dialog = Ui.Dialog(this, "Sign in to Pelnoren", panel, 420);
+        panel.Children.Add(Ui.Button("Sign in", () => { if (email.Text.Trim().Length == 0 || password.Password.Length == 0) message.Text = "Enter your email and password."; else { submitted = true; dialog.Close(); } }));
+        dialog.ShowDialog();
+        if (submitted) await Account("login", new { email = email.Text.Trim(), password = password.Password });
     }
 }
