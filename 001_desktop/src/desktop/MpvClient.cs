@@ -21,7 +21,7 @@ public sealed class MpvClient : IDisposable
     public async Task Start(IntPtr handle) {
         var name = "pelnoren-mpv-" + Guid.NewGuid().ToString("N");
         var start = new ProcessStartInfo(MpvRuntime.Executable) { UseShellExecute = false, CreateNoWindow = true };
-        foreach (var option in new[] { "--wid=" + handle, @"--input-ipc-server=\\.\pipe\" + name, "--idle=yes", "--osc=no", "--input-default-bindings=no", "--input-vo-keyboard=no", "--keep-open=no", "--force-window=yes" }) start.ArgumentList.Add(option);
+        foreach (var option in new[] { "--wid=" + handle, @"--input-ipc-server=\\.\pipe\" + name, "--idle=yes", "--osc=no", "--input-default-bindings=no", "--input-vo-keyboard=no", "--keep-open=no" }) start.ArgumentList.Add(option);
         process = Process.Start(start) ?? throw new InvalidOperationException("The player could not start.");
         pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(15000);
