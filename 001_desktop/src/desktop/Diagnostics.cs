@@ -7,6 +7,8 @@ namespace Pelnoren.Desktop;
 
 internal static class Diagnostics
 {
+    public static string Folder=>Environment.GetEnvironmentVariable("PELNOREN_SMOKE_OUTPUT")??Path.Combine(App.DataDirectory,"Diagnostics");
+
     public static string Report(Exception error)
     {
         System.Text.StringBuilder report=new();
@@ -25,7 +27,7 @@ internal static class Diagnostics
             }
         }
 
-        string directory=Environment.GetEnvironmentVariable("PELNOREN_SMOKE_OUTPUT")??Path.Combine(App.DataDirectory,"Diagnostics");
+        string directory=Folder;
         string path=Path.Combine(directory,"desktop-error.log");
         try{Directory.CreateDirectory(directory);File.AppendAllText(path,report+Environment.NewLine);}
         catch(IOException){}catch(UnauthorizedAccessException){}

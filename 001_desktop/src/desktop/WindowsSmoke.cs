@@ -10,9 +10,8 @@ public static class WindowsSmoke
         if (!window.IsVisible || window.Content is not Grid { Children.Count: > 0 }) throw new InvalidOperationException("The main window did not come up.");
         foreach (var asset in new[] { "native_resolver.js", "native_account.js" }) if (!File.Exists(Path.Combine(AppContext.BaseDirectory, "Assets", asset))) throw new FileNotFoundException("A desktop asset is missing.", asset);
         if (!Directory.Exists(App.DataDirectory)) throw new DirectoryNotFoundException("The data directory is missing.");
-        var directory = Environment.GetEnvironmentVariable("PELNOREN_SMOKE_OUTPUT") ?? Path.Combine(App.DataDirectory, "Diagnostics");
-        Directory.CreateDirectory(directory);
-        await File.AppendAllTextAsync(Path.Combine(directory, "desktop-smoke.log"), $"{DateTimeOffset.UtcNow:O} Pelnoren {App.Version} smoke test passed{Environment.NewLine}");
+        Directory.CreateDirectory(Diagnostics.Folder);
+        await File.AppendAllTextAsync(Path.Combine(Diagnostics.Folder, "desktop-smoke.log"), $"{DateTimeOffset.UtcNow:O} Pelnoren {App.Version} smoke test passed{Environment.NewLine}");
         Application.Current.Shutdown(0);
     }
 }
