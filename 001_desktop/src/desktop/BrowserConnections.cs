@@ -94,7 +94,7 @@ public sealed class BrowserConnections(Grid visibleHost):IDisposable
         {
             if(disposed) throw new ObjectDisposedException(nameof(BrowserConnections));
             try{await (accountInitialization ??= InitializeAccount()).WaitAsync(ct);}
-            catch{accountInitialization=null;environment=null;throw;}
+            catch when(accountInitialization is {IsCompleted:true}){accountInitialization=null;environment=null;if(accountControl is not null){host.Children.Remove(accountControl);accountControl.Dispose();accountControl=null;}throw;}
             TaskCompletionSource<JsonElement> result=new(TaskCreationOptions.RunContinuationsAsynchronously);
             id=++requestId;accountRequests[id]=result;
             string request=JsonSerializer.Serialize(new{id,action,args=args??new{}});
