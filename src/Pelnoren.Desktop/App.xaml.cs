@@ -23,7 +23,7 @@ public partial class App : Application
         Directory.CreateDirectory(DataDirectory);
         MainWindow window=new();
         MainWindow=window;
-        if(e.Args.Contains("--smoke-test"))window.Loaded+=async(_,_)=>await WindowsSmoke.Run(window);
+        if(smoke)window.Loaded+=async(_,_)=>await WindowsSmoke.Run(window);
         MainWindow.Show();
     }
 }

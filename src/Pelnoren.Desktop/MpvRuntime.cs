@@ -9,7 +9,7 @@ namespace Pelnoren.Desktop;
 public static class MpvRuntime
 {
     public const string Version = "0.41.0";
-    public const string Url="https://github.com/mpv-player/mpv/releases/download/v0.41.0/mpv-v0.41.0-x86_64-w64-mingw32.zip";
+    public const string Url=$"https://github.com/mpv-player/mpv/releases/download/v{Version}/mpv-v{Version}-x86_64-w64-mingw32.zip";
     public const string Sha256="a49811c0752c108b8260636f9c6f6fcb97406641c98b30f1e7b500dfb20177de";
     public static string Executable=>Path.Combine(App.DataDirectory,"Player",Version,"mpv.exe");
     public static bool Installed{get{try{var manifest=JsonSerializer.Deserialize<Dictionary<string,string>>(File.ReadAllText(Executable+".sha256"));return manifest!=null&&manifest.ContainsKey("mpv.exe")&&manifest.All(pair=>Path.GetFileName(pair.Key)==pair.Key&&File.Exists(Path.Combine(Path.GetDirectoryName(Executable)!,pair.Key))&&pair.Value==Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Executable)!,pair.Key)))));}catch(IOException){return false;}catch(JsonException){return false;}}}

@@ -18,7 +18,7 @@ using Pelnoren.Core;
 namespace Pelnoren.Desktop {
 /// <summary>Playback window: the native player fills the window, with a control strip and status line beneath the video.</summary>
 public sealed class PlayerWindow : Window {
-    private readonly Pelnoren.Core.Title title;
+    private readonly Title title;
     private ResolvedStream stream;
     private readonly PlaybackStore store;
     private readonly Catalog catalog;
@@ -41,8 +41,8 @@ public sealed class PlayerWindow : Window {
     private WindowState beforeFullscreen;
     private bool fullscreen;
     public Task Completion => completion.Task;
-    public Pelnoren.Core.Title? NextTitle { get; private set; }
-    public PlayerWindow(Pelnoren.Core.Title title, ResolvedStream stream, double position, PlaybackStore store, Catalog catalog, BrowserConnections connections) {
+    public Title? NextTitle { get; private set; }
+    public PlayerWindow(Title title, ResolvedStream stream, double position, PlaybackStore store, Catalog catalog, BrowserConnections connections) {
         (this.title, this.stream, this.position, this.store, this.catalog, this.connections) = (title, stream, position, store, catalog, connections);
         var label = title.EpisodeLabel.Length > 0 ? " · " + title.EpisodeLabel : "";
         Title = $"Pelnoren · {title.Name}{label}";
@@ -119,7 +119,7 @@ public sealed class PlayerWindow : Window {
         if (!store.Progress(title, position, duration)) return;
         if (title.IsSeries) _ = QueueNext();
     }
-    private async Task QueueNext() { try { var current = title; var next = await catalog.NextEpisode(title, default); store.QueueNext(current, next); } catch { } }
+    private async Task QueueNext() { try { var next = await catalog.NextEpisode(title, default); store.QueueNext(title, next); } catch { } }
     private void ToggleFullscreen() {
         if (!fullscreen) { beforeFullscreen = WindowState; WindowStyle = WindowStyle.None; ResizeMode = ResizeMode.NoResize; WindowState = WindowState.Maximized; }
         else { WindowStyle = WindowStyle.SingleBorderWindow; ResizeMode = ResizeMode.CanResize; WindowState = beforeFullscreen; }
@@ -174,7 +174,7 @@ public sealed class PlayerWindow : Window {
     }
     private async Task Tracks(bool subtitles) {
         if (!ready || changing) return;
-        System.Text.Json.JsonElement list;
+        JsonElement list;
         try { list = await player.Get("track-list"); } catch { status.Text = "Track information is unavailable. Please retry."; return; }
         var tracks = Json.Array(list).Where(t => Json.Text(t, "type") == (subtitles ? "sub" : "audio")).ToArray();
         if (subtitles && captions is null) {
@@ -197,7 +197,7 @@ public sealed class PlayerWindow : Window {
         try {
             if (!captionFiles.TryGetValue(caption.Url, out var file)) {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-                http.DefaultRequestHeaders.UserAgent.ParseAdd("PelnorenDesktop/1.20");
+                http.DefaultRequestHeaders.UserAgent.ParseAdd("PelnorenDesktop/" + App.Version);
                 using var response = await http.GetAsync(caption.Url, HttpCompletionOption.ResponseHeadersRead, lifetime.Token); response.EnsureSuccessStatusCode();
                 await using var input = await response.Content.ReadAsStreamAsync(lifetime.Token);
                 using var bytes = new MemoryStream(); var buffer = new byte[64 * 1024]; int read;
