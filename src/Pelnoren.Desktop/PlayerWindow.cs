@@ -54,7 +54,7 @@ public sealed class PlayerWindow : Window {
         frame.Children.Add(video);
         Content = frame;
         var controls = Ui.Column();
-        controls.Background = new SolidColorBrush(Color.FromRgb(17, 20, 22));
+        controls.Background = Ui.Strip;
         controls.Margin = new Thickness(0);
         Grid.SetRow(controls, 1);
         frame.Children.Add(controls);
